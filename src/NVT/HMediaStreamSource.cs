@@ -26,6 +26,7 @@ namespace ClassLibraryUnoUWP.NVT
         public MediaStreamSource mediaStreamSourceVideo;
         public MediaStreamSource mediaStreamSourceAudio;
         public VideoEncodingProperties vep;
+        public VideoEncodingProperties VideoEncoding { get => vep; set => vep = value; }
 
         bool bIDRSampleReported;
         public int iNonIDRCountBeforeFirstIDR;
@@ -75,6 +76,12 @@ namespace ClassLibraryUnoUWP.NVT
         public void Dispose()
         {
             Dispose(true);
+        }
+
+        void Dispose(bool bDisposing)
+        {
+            // Waiting sample requests end once bDisposed is set.
+            bDisposed = true;
         }
 
         public int iCurrentVideoPresentationTimeMS

@@ -1406,7 +1406,7 @@ namespace ClassLibraryUnoUWP.NVT
 
                         debugLogger.AddLog(string.Format("Finished sending RTSP command: {0}, icSeq: {1} + ", sMethod, icSeq));
                         Utility.WriteLine(sCommand);
-                        DictRTSPCommands[icSeq] = sMethod;
+                        DictRTSPCommands[icSeq - 1] = sMethod;
 
                         try
                         {
