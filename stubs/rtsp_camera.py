@@ -30,7 +30,8 @@ def main(args):
         auth = GstRtspServer.RTSPAuth()
         method = GstRtsp.RTSPAuthMethod.DIGEST if len(args) > 3 and args[3] == 'digest' else GstRtsp.RTSPAuthMethod.BASIC
         auth.set_supported_methods(method)
-        token = GstRtspServer.RTSPToken.new(GstRtspServer.RTSP_TOKEN_MEDIA_FACTORY_ROLE, str, 'user')
+        token = GstRtspServer.RTSPToken()
+        token.set_string(GstRtspServer.RTSP_TOKEN_MEDIA_FACTORY_ROLE, 'user')
         if method == GstRtsp.RTSPAuthMethod.DIGEST:
             auth.add_digest(user, args[2], token)
         else:
