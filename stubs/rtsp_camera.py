@@ -9,7 +9,7 @@ gi.require_version('Gst', '1.0')
 gi.require_version('GstRtspServer', '1.0')
 from gi.repository import Gst, GstRtspServer, GstRtsp, GLib
 
-VIDEO = 'videotestsrc is-live=true ! video/x-raw,width=320,height=240,framerate=10/1 ! '
+VIDEO = 'videotestsrc is-live=true ! video/x-raw,format=I420,width=320,height=240,framerate=10/1 ! '
 H264 = VIDEO + 'x264enc tune=zerolatency speed-preset=ultrafast key-int-max=10 ! rtph264pay name=pay0 pt=96 config-interval=1 '
 H265 = VIDEO + 'x265enc tune=zerolatency speed-preset=ultrafast key-int-max=10 ! rtph265pay name=pay0 pt=96 config-interval=1 '
 AUDIO = 'audiotestsrc is-live=true wave=sine ! audioconvert ! audioresample ! audio/x-raw,rate=8000,channels=1 ! '
