@@ -99,6 +99,7 @@ namespace Tests
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly StringBuilder sbRequests = new StringBuilder();
+        public int iOpenConnections;
         public int iPort => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         public LoopbackServer(Func<string, string> fAnswer)
@@ -109,6 +110,7 @@ namespace Tests
                 while (true)
                 {
                     var client = await listener.AcceptTcpClientAsync();
+                    Interlocked.Increment(ref iOpenConnections);
                     _ = Task.Run(() =>
                     {
                         using (client)
@@ -138,10 +140,19 @@ namespace Tests
                                 }
                             }
                         }
+                        Interlocked.Decrement(ref iOpenConnections);
                     });
                 }
             });
         }
+
+        /// <summary>Answers every RTSP request with 200, its CSeq, a session and, for DESCRIBE, the SDP.</summary>
+        public static Func<string, string> AnswerRTSP(string sSDP) => sRequest =>
+        {
+            string sCSeq = Regex.Match(sRequest, @"CSeq: (\d+)").Groups[1].Value;
+            string sBody = sRequest.StartsWith("DESCRIBE") ? sSDP : string.Empty;
+            return "RTSP/1.0 200 OK\r\nCSeq: " + sCSeq + "\r\nSession: 12345;timeout=60\r\nContent-Length: " + sBody.Length + "\r\n\r\n" + sBody;
+        };
 
         public string Requests
         {

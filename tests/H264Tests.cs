@@ -72,12 +72,7 @@ namespace Tests
         {
             // A camera that answers each command by its CSeq: SETUP must follow DESCRIBE's answer and PLAY SETUP's.
             string sSDP = "v=0\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=control:track1\r\n";
-            using var server = new LoopbackServer(sRequest =>
-            {
-                string sCSeq = Regex.Match(sRequest, @"CSeq: (\d+)").Groups[1].Value;
-                string sBody = sRequest.StartsWith("DESCRIBE") ? sSDP : string.Empty;
-                return "RTSP/1.0 200 OK\r\nCSeq: " + sCSeq + "\r\nSession: 12345;timeout=60\r\nContent-Length: " + sBody.Length + "\r\n\r\n" + sBody;
-            });
+            using var server = new LoopbackServer(LoopbackServer.AnswerRTSP(sSDP));
             using var decoder = Camera.Start("rtsp://127.0.0.1:" + server.iPort + "/cam");
             Assert.True(Camera.WaitFor(() => server.Requests.Contains("PLAY ")), server.Requests);
             string[] asRequests = server.Requests.Split("\r\n\r\n", StringSplitOptions.RemoveEmptyEntries);

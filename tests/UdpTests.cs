@@ -35,9 +35,7 @@ namespace Tests
                 {
                     sClientPorts = mPorts.Groups[1].Value;
                 }
-                string sCSeq = Regex.Match(sRequest, @"CSeq: (\d+)").Groups[1].Value;
-                string sBody = sRequest.StartsWith("DESCRIBE") ? sSDP : string.Empty;
-                return "RTSP/1.0 200 OK\r\nCSeq: " + sCSeq + "\r\nSession: 1\r\nContent-Length: " + sBody.Length + "\r\n\r\n" + sBody;
+                return LoopbackServer.AnswerRTSP(sSDP)(sRequest);
             });
             using var decoder = Camera.Start("rtsp://127.0.0.1:" + server.iPort + "/cam", TransportProtocol.eUDP);
             Assert.True(Camera.WaitFor(() => decoder.sStatus == "Playing."), decoder.sStatus);
