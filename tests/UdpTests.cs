@@ -53,7 +53,7 @@ namespace Tests
 
             var receiveTask = udp.ReceiveAsync();
             Assert.True(await Task.WhenAny(receiveTask, Task.Delay(5000)) == receiveTask, "No receiver report");
-            byte[] abRR = receiveTask.Result.Buffer;
+            byte[] abRR = (await receiveTask).Buffer;
             Assert.Equal(new byte[] { 0x81, 201, 0, 7 }, abRR[0..4]);
             Assert.Equal(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD }, abRR[8..12]);     // the source's SSRC
             Assert.Equal(new byte[] { 64, 0, 0, 1 }, abRR[12..16]);               // 1 of 4 lost: fraction 64/256, cumulative 1

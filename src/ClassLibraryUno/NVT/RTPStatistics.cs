@@ -6,21 +6,21 @@ namespace ClassLibraryUno.NVT
     /// <summary>What an RTP receiver keeps of one source for its receiver reports (RFC 3550 6.4.1, A.1, A.3, A.8).</summary>
     public class RTPStatistics
     {
-        public uint uiSSRC;
-        public ushort usMaxSeq;
-        public uint uiCycles;
-        public uint uiBaseSeq;
-        public uint uiReceived;
+        uint uiSSRC;
+        ushort usMaxSeq;
+        uint uiCycles;
+        uint uiBaseSeq;
+        uint uiReceived;
         uint uiExpectedPrior;
         uint uiReceivedPrior;
-        public double dJitter;
+        double dJitter;
         long lTransitPrevious;
-        public bool bStarted;
+        bool bStarted;
 
         // Time stamps unwrapped to 100 ns ticks from the first packet on.
         uint uiLastTimeStamp;
         long lExtendedTimeStamp;
-        public ulong ulBaseTick;
+        ulong ulBaseTick;
 
         /// <summary>Records a packet and returns its time stamp in 100 ns ticks.</summary>
         public ulong Update(ushort usSeq, uint uiTimeStamp, uint uiSSRC, int iClockRate, DateTime dtArrival, ulong ulBaseTickIfFirst)
