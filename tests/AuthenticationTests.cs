@@ -12,7 +12,7 @@ namespace Tests
         {
             using var camera = new Camera();
             using var decoder = Camera.Start(camera.Url("/h264"), TransportProtocol.eHTTP);
-            Assert.True(Camera.WaitFor(() => Camera.Summary(decoder, "Rendered samples:") > 20), decoder.debugLogger.GetLog());
+            Camera.AssertRenders(decoder, 20);
             Assert.Contains("GET channel established.", decoder.debugLogger.GetLog());
         }
 
@@ -22,7 +22,7 @@ namespace Tests
             using var camera = new Camera("admin secret digest");
             using (var decoder = Camera.Start(camera.Url("/h264"), TransportProtocol.eTCP, "admin", "secret"))
             {
-                Assert.True(Camera.WaitFor(() => Camera.Summary(decoder, "Rendered samples:") > 10), decoder.debugLogger.GetLog());
+                Camera.AssertRenders(decoder, 10);
             }
             using (var decoder = Camera.Start(camera.Url("/h264"), TransportProtocol.eTCP, "admin", "wrong"))
             {

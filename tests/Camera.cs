@@ -85,6 +85,12 @@ namespace Tests
             return fCondition();
         }
 
+        /// <summary>Waits until the video player has rendered more than the given number of samples; fails with the log.</summary>
+        public static void AssertRenders(RTSPDecoderWin decoder, int iSamples)
+        {
+            Xunit.Assert.True(WaitFor(() => Summary(decoder, "Rendered samples:") > iSamples), decoder.debugLogger.GetLog());
+        }
+
         /// <summary>A number that LogSummary() wrote after the label, the last time.</summary>
         public static int Summary(RTSPDecoderWin decoder, string sLabel, int iOccurrence = 0)
         {

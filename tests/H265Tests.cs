@@ -14,7 +14,7 @@ namespace Tests
         {
             using var camera = new Camera();
             using var decoder = Camera.Start(camera.Url("/h265"));
-            Assert.True(Camera.WaitFor(() => Camera.Summary(decoder, "Rendered samples:") > 20), decoder.debugLogger.GetLog());
+            Camera.AssertRenders(decoder, 20);
             Assert.Contains("Video encoding: eH265", decoder.VideoInfo());
             Assert.Contains("Resolution: 320x240", decoder.VideoInfo());
         }

@@ -34,7 +34,7 @@ namespace Tests
         {
             using var camera = new Camera();
             using var decoder = Camera.Start(camera.Url("/h265"));
-            Assert.True(Camera.WaitFor(() => Camera.Summary(decoder, "Rendered samples:") > 10), decoder.debugLogger.GetLog());
+            Camera.AssertRenders(decoder, 10);
 
             // The pipeline drops the video source: the players are reinitialized and the HEVC message is shown once.
             Assert.False(Utility.GetOrSetDefaultSettingValue("HAS_SHOWN_HEVC_WARNING_KEY", false));
@@ -48,7 +48,7 @@ namespace Tests
             decoder.MpeVideo.MediaPlayer.Source = null;
             Assert.True(Camera.WaitFor(() => decoder.debugLogger.GetLog().Contains("HEVC Extensions may help.")), decoder.debugLogger.GetLog());
             Assert.Contains("The video codec keeps shutting down this H.265 video stream.  Microsoft HEVC Video Extensions may help.  Please feel free to send us the debugging log for diagnosis.", decoder.sStatus);
-            Assert.True(Camera.WaitFor(() => Camera.Summary(decoder, "Rendered samples:") > 10), decoder.debugLogger.GetLog());
+            Camera.AssertRenders(decoder, 10);
         }
 
         [Fact]

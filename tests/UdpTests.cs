@@ -16,7 +16,7 @@ namespace Tests
         {
             using var camera = new Camera();
             using var decoder = Camera.Start(camera.Url("/h264"), TransportProtocol.eUDP);
-            Assert.True(Camera.WaitFor(() => Camera.Summary(decoder, "Rendered samples:") > 20), decoder.debugLogger.GetLog());
+            Camera.AssertRenders(decoder, 20);
             Assert.Contains("Resolution: 320x240", decoder.VideoInfo());
         }
 
