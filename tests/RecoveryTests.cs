@@ -40,7 +40,9 @@ namespace Tests
             Assert.False(Utility.GetOrSetDefaultSettingValue("HAS_SHOWN_HEVC_WARNING_KEY", false));
             decoder.MpeVideo.MediaPlayer.Source = null;
             Assert.True(Camera.WaitFor(() => Utility.GetOrSetDefaultSettingValue("HAS_SHOWN_HEVC_WARNING_KEY", false)));
+            // The new source must be set before the next drop, and its own samples rendered.
             Assert.True(Camera.WaitFor(() => Regex.Matches(decoder.debugLogger.GetLog(), "Reinitializing MPE upon OnAbnormalMediaStreamClose").Count == 1 &&
+                Regex.Matches(decoder.debugLogger.GetLog(), "mpeVideo source has been set.").Count == 2 &&
                 Camera.Summary(decoder, "Rendered samples:") > 10), decoder.debugLogger.GetLog());
             Assert.DoesNotContain("HEVC Extensions may help.", decoder.debugLogger.GetLog());
 
