@@ -35,7 +35,7 @@ namespace Tests
             Assert.Equal(0u, sps.frame_crop_right_offset);
         }
 
-        static byte[] RTP(ushort usSeq, uint uiTimeStamp, bool bMarker, params byte[] abPayload)
+        internal static byte[] RTP(ushort usSeq, uint uiTimeStamp, bool bMarker, params byte[] abPayload)
         {
             return new byte[] { 0x80, (byte)(96 | (bMarker ? 0x80 : 0)), (byte)(usSeq >> 8), (byte)usSeq,
                 (byte)(uiTimeStamp >> 24), (byte)(uiTimeStamp >> 16), (byte)(uiTimeStamp >> 8), (byte)uiTimeStamp, 0, 0, 0, 1 }.Concat(abPayload).ToArray();

@@ -32,16 +32,13 @@ namespace Tests
             Assert.Equal(4u, sps.ProfileID);   // x265 took range extensions for the 4:4:4 input
         }
 
-        static byte[] RTP(ushort usSeq, params byte[] abPayload) =>
-            new byte[] { 0x80, 96, 0, (byte)usSeq, 0, 0, 0, 0, 0, 0, 0, 1 }.Concat(abPayload).ToArray();
-
         [Fact]
         public async Task ReassemblesFragmentationUnitsWithTheTwoByteHeader()
         {
             var decoder = H264Tests.DecoderFor("m=video 0 RTP/AVP 96\r\na=rtpmap:96 H265/90000\r\n");
             // FU (type 49, layer 0, TID 1) of an IDR_N_LP (20) in two fragments.
-            await decoder.ProcessRTPandRTCPPacket(PackeType.RTPVideo, RTP(1, 0x62, 0x01, 0x80 | 20, 0xAA));
-            await decoder.ProcessRTPandRTCPPacket(PackeType.RTPVideo, RTP(2, 0x62, 0x01, 0x40 | 20, 0xBB));
+            await decoder.ProcessRTPandRTCPPacket(PackeType.RTPVideo, H264Tests.RTP(1, 0, false, 0x62, 0x01, 0x80 | 20, 0xAA));
+            await decoder.ProcessRTPandRTCPPacket(PackeType.RTPVideo, H264Tests.RTP(2, 0, false, 0x62, 0x01, 0x40 | 20, 0xBB));
 
             var sdv = Assert.Single(decoder.queueH26xVideoSamples.Cast<SliceDataVideo>());
             Assert.Equal(new byte[] { 0, 0, 0, 1, 20 << 1, 0x01, 0xAA, 0xBB }, sdv.getData());
