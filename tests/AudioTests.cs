@@ -18,6 +18,14 @@ namespace Tests
         }
 
         [Fact]
+        public void TakesTheAudioControlThatPrecedesItsRtpmap()
+        {
+            // The order of a media section's attributes is not fixed: a=control before a=rtpmap of a dynamic payload type.
+            var decoder = H264Tests.DecoderFor("m=audio 0 RTP/AVP 97\r\na=control:rtsp://127.0.0.1/cam/track2\r\na=rtpmap:97 MPEG4-GENERIC/16000/1\r\n");
+            Assert.Equal("mpeg4-generic", decoder.AudioEncodingName);
+        }
+
+        [Fact]
         public void SplitsAccessUnitsByTheirHeaders()
         {
             // AU-headers-length 32 bits: two headers of sizelength 13 and index(delta)length 3 (sizes 3 and 2), then the AUs.

@@ -81,5 +81,16 @@ namespace Tests
             Assert.Contains("\r\nSession: 12345", asRequests[2]);
             Assert.True(Camera.WaitFor(() => decoder.sStatus == "Playing."), decoder.sStatus);
         }
+
+        [Fact]
+        public void GoesOnAfterAResponseThatCannotBeParsed()
+        {
+            // A status line without its code after the answer to DESCRIBE: neither is handled again when SETUP's answer comes.
+            var fAnswer = LoopbackServer.AnswerRTSP("v=0\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=control:track1\r\n");
+            using var server = new LoopbackServer(s => fAnswer(s) + (s.StartsWith("DESCRIBE") ? "RTSP/1.0 OK\r\n\r\n" : string.Empty));
+            using var decoder = Camera.Start("rtsp://127.0.0.1:" + server.iPort + "/cam");
+            Assert.True(Camera.WaitFor(() => decoder.sStatus == "Playing."), server.Requests);
+            Assert.Single(Regex.Matches(server.Requests, "SETUP "));
+        }
     }
 }

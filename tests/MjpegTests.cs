@@ -50,6 +50,23 @@ namespace Tests
         }
 
         [Fact]
+        public void KeepsTheTablesOfAQThatSentThemBefore()
+        {
+            // Q 128: the tables come in band with the first frame; the next frame sends a table length of 0.
+            byte[] abOriginal = Convert.FromBase64String(sJPEG);
+            int iScan = abOriginal.Select((b, i) => (b, i)).First(t => t.b == 0xFF && abOriginal[t.i + 1] == 0xDA).i + 14;
+            byte[] abTables = abOriginal.Select((b, i) => (b, i)).Where(t => t.b == 0xFF && abOriginal[t.i + 1] == 0xDB)
+                .SelectMany(t => abOriginal[(t.i + 5)..(t.i + 69)]).ToArray();
+            byte[] Frame(byte[] abTablesSent) => new byte[] { 0, 0, 0, 0, 65, 128, 4, 2, 0, 1, 0xFF, 0xFF, 0, 0, 0, (byte)abTablesSent.Length }
+                .Concat(abTablesSent).Concat(abOriginal[iScan..]).ToArray();
+
+            var rtpJPEG = new RTPJPEG();
+            Assert.NotNull(rtpJPEG.AddPacket(Frame(abTables), true));
+            byte[] abRebuilt = rtpJPEG.AddPacket(Frame(Array.Empty<byte>()), true);
+            Assert.Equal(ImageResult.FromMemory(abOriginal, ColorComponents.RedGreenBlue).Data, ImageResult.FromMemory(abRebuilt, ColorComponents.RedGreenBlue).Data);
+        }
+
+        [Fact]
         public async Task ShowsTheStatusForABrokenFrame()
         {
             var decoder = new RTSPDecoderWin { img = new Image(), imgEx = new Image() };

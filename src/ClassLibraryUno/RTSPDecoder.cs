@@ -274,10 +274,10 @@ namespace ClassLibraryUno
         /// <summary>Splits the received bytes into RTSP/HTTP responses and interleaved ($) RTP/RTCP packets.</summary>
         protected async Task ProcessData(CircularByteBuffer cbbData, List<byte> listData)
         {
+            int iPos = 0;
             try
             {
                 listData.AddRange(cbbData.ReadAll());
-                int iPos = 0;
                 while (listData.Count - iPos >= 4)
                 {
                     if (listData[iPos] == '$')
@@ -326,11 +326,14 @@ namespace ClassLibraryUno
                         iPos++;     // Not the start of a message: resynchronize.
                     }
                 }
-                listData.RemoveRange(0, iPos);
             }
             catch (Exception ex)
             {
                 LogException("Exception in ProcessData():", ex);
+            }
+            finally
+            {
+                listData.RemoveRange(0, iPos);     // What was handed on, also when handling it threw.
             }
         }
 
@@ -588,7 +591,7 @@ namespace ClassLibraryUno
                     {
                         sVideoControl = sControl;
                     }
-                    else if (sSection == "audio" && AudioEncodingName != "Unknown")
+                    else if (sSection == "audio")
                     {
                         sAudioControl = sControl;
                     }
@@ -631,9 +634,10 @@ namespace ClassLibraryUno
             {
                 Wfx = new Wfx { SamplesPerSec = ClockRateAudioHZ, Channels = iAudioChannels, BitsPerSample = 16, AvgBytesPerSec = ClockRateAudioHZ * iAudioChannels * 2 };
             }
-            if (sAudioControl == null)
+            if (sAudioControl == null || AudioEncodingName == "Unknown")
             {
                 AudioEncodingName = "Unknown";
+                sAudioControl = null;
             }
             debugLogger.AddLog("SDP: video " + videoEncoding + " " + sVideoControl + ", audio " + AudioEncodingName + " " + sAudioControl + ", play " + sPlayPath);
         }

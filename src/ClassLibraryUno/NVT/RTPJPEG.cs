@@ -59,6 +59,7 @@ namespace ClassLibraryUno.NVT
 
         readonly List<byte> listScan = new List<byte>();
         byte[] abQuantizationTables;
+        readonly Dictionary<int, byte[]> dictQuantizationTables = new Dictionary<int, byte[]>();
         bool bFrameValid;
 
         /// <summary>Adds one RTP payload; returns the whole JPEG file when the marker bit ends a complete frame, else null.</summary>
@@ -84,7 +85,12 @@ namespace ClassLibraryUno.NVT
                 if (iQ >= 128)
                 {
                     int iLength = (abPayload[iOffset + 2] << 8) | abPayload[iOffset + 3];
-                    abQuantizationTables = abPayload[(iOffset + 4)..(iOffset + 4 + iLength)];
+                    if (iLength > 0)
+                    {
+                        dictQuantizationTables[iQ] = abPayload[(iOffset + 4)..(iOffset + 4 + iLength)];
+                    }
+                    // A length of 0: the tables that were sent before with this Q (RFC 2435 3.1.8).
+                    abQuantizationTables = dictQuantizationTables.GetValueOrDefault(iQ, Array.Empty<byte>());
                     iOffset += 4 + iLength;
                 }
                 else
