@@ -141,7 +141,15 @@ namespace ClassLibraryUnoUWP
                 await Task.Delay(iDelayMS);
                 await coreDispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
                 {
-                    await new MessageDialog(sMessage).ShowAsync();
+                    try
+                    {
+                        await new MessageDialog(sMessage).ShowAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        // The handler is not awaited by RunAsync: its failure is caught here, not below.
+                        LogMessageJsonExAsynch("Exception from ShowMessageAsync():", ex);
+                    }
                 });
             }
             catch (Exception ex)
