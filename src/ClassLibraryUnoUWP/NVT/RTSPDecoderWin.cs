@@ -274,12 +274,12 @@ namespace ClassLibraryUnoUWP.NVT
 
         public sealed override void StartDecoding()
         {
-            int iLastWorkingLine = PCLUtility.GetCallerLineNumber(417);
+            int iLastWorkingLine = PCLUtility.GetCallerLineNumber();
             try
             {
                 base.StartDecoding();
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(421);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                 // 2024-02-21: Following URIBuilder.Scheme has to be done here in RTSPDecoderWin because RTSPDecoder.Close() sets StreamingUri to null
                 debugLogger.AddLog("Provided streaming URL: " + StreamingUri?.ToString());
@@ -292,10 +292,10 @@ namespace ClassLibraryUnoUWP.NVT
                     return;
                 }
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(439);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 sVideoStreamPath = StreamingUri.PathAndQuery;
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(448);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 sHost = StreamingUri.Host;
                 iPort = 80;
                 if (iRTSP_OverwritePort >= 0)
@@ -316,20 +316,20 @@ namespace ClassLibraryUnoUWP.NVT
                     iPort = 554;
                 }
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(475);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 ep = new Windows.Networking.EndpointPair(null, String.Empty, new HostName(sHost), iPort.ToString());
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(478);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 sBasePath = StreamingUri.ToString();
 
                 debugLogger.AddLog("Used base URL: " + StreamingUri?.ToString());
                 debugLogger.AddLog("Transport protocol: " + transportProtocol.ToString());
                 debugLogger.AddLog("DetaEndPoint port: " + iPort.ToString());
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(485);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 InstantiateDataReceivingSocketAsync();
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(490);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                 //Due to UWP's asynchronous processes, connections will sometimes fail without any notifications, to our surprise. 
                 //We use ConnectionSockeWatchTimer to detect any such failures for restarting. The timer is cancelled when RTSPChannel is called successfully.
@@ -339,9 +339,9 @@ namespace ClassLibraryUnoUWP.NVT
                 dtimerSocketWatch.Tick += ConnectionSockeWatchTimer_Tick;
                 dtimerSocketWatch.Start();
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(500);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 WatchDog();
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(503);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
             }
             catch (FormatException ex)
             {
@@ -463,7 +463,7 @@ namespace ClassLibraryUnoUWP.NVT
 
         public async Task ReinitializeMediaPlayerElements()
         {
-            int iLastWorkingLine = PCLUtility.GetCallerLineNumber(753);
+            int iLastWorkingLine = PCLUtility.GetCallerLineNumber();
             try
             {
                 debugLogger.AddLog(StreamingUri?.ToString() + "  Reinitializing MediaPlayerElements...");
@@ -474,7 +474,7 @@ namespace ClassLibraryUnoUWP.NVT
                 {
                     if (queueH26xVideoSamples.Any())
                     {
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber(763);
+                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                         try
                         {
@@ -488,25 +488,25 @@ namespace ClassLibraryUnoUWP.NVT
                 }
 
                 // The following will use new SPS and PPS values
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(788);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 await InitializeMediaElementsAsync();
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(790);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                 AddParamSliceData(sdFirst, ParamVPSSliceDataVideo);
                 AddParamSliceData(sdFirst, ParamSPSSlicedDataVideo);
                 AddParamSliceData(sdFirst, ParamPPSSliceDataVideo);
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(795);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 if (IDRSliceDataVideo != null)
                 {
                     if (sdFirst != null)
                     {
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber(809);
+                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                         IDRSliceDataVideo.uTimeStampTick = sdFirst.uTimeStampTick;
                     }
 
-                    iLastWorkingLine = PCLUtility.GetCallerLineNumber(812);
+                    iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     try
                     {
                         queueH26xVideoSamples.Enqueue(IDRSliceDataVideo);
@@ -522,7 +522,7 @@ namespace ClassLibraryUnoUWP.NVT
                             "iLastWorkingLine: " + iLastWorkingLine, ex);
                     }
                 }
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(828);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 await SetupMediaElement(GetSPS());
             }
             catch (Exception ex)
@@ -662,7 +662,7 @@ namespace ClassLibraryUnoUWP.NVT
         /// </summary>
         protected sealed override async void EstablishPOSTChannel()
         {
-            int iLastWorkingLine = PCLUtility.GetCallerLineNumber(1003);
+            int iLastWorkingLine = PCLUtility.GetCallerLineNumber();
             try
             {
                 bool bOk = true;
@@ -670,7 +670,7 @@ namespace ClassLibraryUnoUWP.NVT
                 {
                     case TransportProtocol.eHTTP:
                         {
-                            iLastWorkingLine = PCLUtility.GetCallerLineNumber(1010);
+                            iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                             _streamSocketPOST = new StreamSocket();
                             listSockets.Add(_streamSocketPOST);
@@ -715,7 +715,6 @@ namespace ClassLibraryUnoUWP.NVT
                             tmpCommand += "Cache-Control: no-cache\r\n";
                             tmpCommand += "Content-Length: 32767\r\n";
                             tmpCommand += "Expires: Thurs, 08 Sept 1994 16:00:00 GMT\r\n";
-                            PCLUtility.GetCallerLineNumber(1055);
 
                             if (!string.IsNullOrEmpty(sUserName))
                             {
@@ -750,7 +749,6 @@ namespace ClassLibraryUnoUWP.NVT
                             }
 
                             tmpCommand += "\r\n";
-                            PCLUtility.GetCallerLineNumber(1085);
                             using (DataWriter writer = new DataWriter(_streamSocketPOST.OutputStream))
                             {
                                 writer.MeasureString(tmpCommand);
@@ -772,7 +770,7 @@ namespace ClassLibraryUnoUWP.NVT
                         }
                 }
 
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(1111);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 if (bOk == true)
                 {
                     string tmpCommand = "DESCRIBE " + StreamingUri?.ToString() + " RTSP/1.0\r\nCSeq: " + icSeq++ + "\r\nAccept: application/sdp\r\nBandwidth: 512000";
@@ -1233,13 +1231,13 @@ namespace ClassLibraryUnoUWP.NVT
         }
         public async Task CloseAsync()
         {
-            int iLastWorkingLine = PCLUtility.GetCallerLineNumber(1691);
+            int iLastWorkingLine = PCLUtility.GetCallerLineNumber();
             try
             {
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber(1694);
+                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 using (await alClose.LockAsync())
                 {
-                    iLastWorkingLine = PCLUtility.GetCallerLineNumber(1697);
+                    iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                     if (iosVideoRTCP != null)
                     {
@@ -1248,16 +1246,16 @@ namespace ClassLibraryUnoUWP.NVT
                     }
 
                     // Clean and close everything
-                    iLastWorkingLine = PCLUtility.GetCallerLineNumber(1708);
+                    iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     if (listSockets.Count > 0)
                     {
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber(1711);
+                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                         var sCommand = "TEARDOWN " + sPlayPath + " RTSP/1.0\r\nCSeq: " + icSeq++ + "\r\nSession: " + sSession;
                         await SendRTSPCommand(sCommand, "TEARDOWN");
                         await Task.Delay(100);
 
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber(1723);
+                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                         var items = listSockets.ToArray();
                         for (int i = 0; i < items.Length; i++)
                         {
@@ -1275,12 +1273,12 @@ namespace ClassLibraryUnoUWP.NVT
                             }
                         }
 
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber(1746);
+                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                         listSockets.Clear();
                         listData.Clear();
                         listDataAudio.Clear();
 
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber(1753);
+                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                         debugLogger.AddLog("CloseAsync() finished normally");
 
                         // Let's wait a while to avoid the camera being busy for the CloseSessionAsync()
