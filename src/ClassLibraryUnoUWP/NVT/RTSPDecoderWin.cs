@@ -82,7 +82,7 @@ namespace ClassLibraryUnoUWP.NVT
                     // Dispose managed resources.
                     try
                     {
-                        await coreDispatcher.RunAsync((CoreDispatcherPriority)CoreDispatcherPriority.Normal, new DispatchedHandler(() =>
+                        await coreDispatcher.RunAsync(CoreDispatcherPriority.Normal, new DispatchedHandler(() =>
                         {
                             dtimerSocketWatch?.Stop();
                             dtimerSocketWatch = null;
@@ -199,7 +199,7 @@ namespace ClassLibraryUnoUWP.NVT
         {
             try
             {
-                await coreDispatcher?.RunAsync((CoreDispatcherPriority)CoreDispatcherPriority.Normal, async () =>
+                await coreDispatcher?.RunAsync(CoreDispatcherPriority.Normal, async () =>
                 {
                     try
                     {
@@ -220,7 +220,6 @@ namespace ClassLibraryUnoUWP.NVT
                             catch (Exception ex)
                             {
                                 if (ex.Message.Contains("0x88982F50") == true ||
-                                    ex.Message.Contains("0x88982F50") == true ||
                                     ex.Message.Contains("0x88982F07") == true ||
                                     ex.Message.Contains("0x88982F60") == true ||
                                     ex.Message.Contains("0x88982F61") == true)
@@ -428,7 +427,7 @@ namespace ClassLibraryUnoUWP.NVT
                                     break;
                                 }
 
-                                await coreDispatcher.RunAsync((CoreDispatcherPriority)CoreDispatcherPriority.Normal, () =>
+                                await coreDispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                                 {
                                     try
                                     {
@@ -567,7 +566,7 @@ namespace ClassLibraryUnoUWP.NVT
         {
             try
             {
-                await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync((CoreDispatcherPriority)CoreDispatcherPriority.Normal, () =>
+                await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                 {
                     try
                     {
@@ -922,7 +921,7 @@ namespace ClassLibraryUnoUWP.NVT
                                     listSockets.Add(dsRTPVideo);
                                     ReceiveUDPData(dsRTPVideo, PackeType.RTPVideo);
                                     await dsRTPVideo.BindServiceNameAsync(string.Empty);
-                                    int i1 = 1;
+                                    int iLocalPort = 1;
 
                                     // Get an even port for RTP and the next odd port for RTCP for this stream.
                                     if (string.IsNullOrEmpty(dsRTPVideo.Information.LocalPort))
@@ -933,7 +932,7 @@ namespace ClassLibraryUnoUWP.NVT
                                     {
                                         try
                                         {
-                                            i1 = int.Parse(dsRTPVideo.Information.LocalPort);
+                                            iLocalPort = int.Parse(dsRTPVideo.Information.LocalPort);
                                         }
                                         catch (Exception ex)
                                         {
@@ -942,7 +941,7 @@ namespace ClassLibraryUnoUWP.NVT
                                     }
 
 
-                                    if (i1 % 2 == 0)  // It is even
+                                    if (iLocalPort % 2 == 0)  // It is even
                                     {
                                         try
                                         {
@@ -951,7 +950,7 @@ namespace ClassLibraryUnoUWP.NVT
 
                                             listSockets.Add(dsRTCPVideo);
                                             ReceiveUDPData(dsRTCPVideo, PackeType.RTCPVideo);
-                                            await dsRTCPVideo.BindServiceNameAsync((i1 + 1).ToString());
+                                            await dsRTCPVideo.BindServiceNameAsync((iLocalPort + 1).ToString());
                                             break;
 
                                         }
@@ -1587,7 +1586,7 @@ namespace ClassLibraryUnoUWP.NVT
                             ClassLibraryUno.NVT.H264.SPS sps_seq = new ClassLibraryUno.NVT.H264.SPS(sps);
 
                             iWidth = (int)((sps_seq.pic_width_in_mbs_minus1 + 1) * 16 - sps_seq.frame_crop_right_offset * 2 - sps_seq.frame_crop_left_offset * 2);
-                            iHeight = (int)((2 - (sps_seq.frame_mbs_only_flag ? 1 : 0)) * (long)(sps_seq.pic_height_in_map_units_minus1 + 1) * 16 - (long)(sps_seq.frame_crop_bottom_offset * 2) - (long)(sps_seq.frame_crop_top_offset * 2));
+                            iHeight = (int)((2 - (sps_seq.frame_mbs_only_flag ? 1 : 0)) * (sps_seq.pic_height_in_map_units_minus1 + 1) * 16 - sps_seq.frame_crop_bottom_offset * 2 - sps_seq.frame_crop_top_offset * 2);
 
                             _mediaSourceVideo.VideoEncoding = VideoEncodingProperties.CreateH264();
                             _mediaSourceVideo.VideoEncoding.Width = (uint)iWidth;
@@ -1632,7 +1631,7 @@ namespace ClassLibraryUnoUWP.NVT
                 // Uno does not handle InitializeMediaElementsAsync() subsequent call properly.
                 if (coreDispatcher != null && _mediaSourceVideo?.mediaStreamSourceVideo != null && MpeVideo != null)
                 {
-                    await coreDispatcher.RunAsync((CoreDispatcherPriority)CoreDispatcherPriority.Normal, () =>
+                    await coreDispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                     {
                         try
                         {
@@ -1684,7 +1683,7 @@ namespace ClassLibraryUnoUWP.NVT
         {
             try
             {
-                await coreDispatcher.RunAsync((CoreDispatcherPriority)CoreDispatcherPriority.Normal, async () =>
+                await coreDispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
                 {
                     try
                     {
