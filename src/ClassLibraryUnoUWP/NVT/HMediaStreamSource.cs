@@ -25,8 +25,7 @@ namespace ClassLibraryUnoUWP.NVT
         public string sDebug = "";
         public MediaStreamSource mediaStreamSourceVideo;
         public MediaStreamSource mediaStreamSourceAudio;
-        public VideoEncodingProperties vep;
-        public VideoEncodingProperties VideoEncoding { get => vep; set => vep = value; }
+        public VideoEncodingProperties VideoEncoding { get; set; }
 
         bool bIDRSampleReported;
         public int iNonIDRCountBeforeFirstIDR;
@@ -612,12 +611,12 @@ namespace ClassLibraryUnoUWP.NVT
         {
             try
             {
-                if (vep?.Subtype == null || args?.Request == null)
+                if (VideoEncoding?.Subtype == null || args?.Request == null)
                 {
-                    _rtspDecoder.AddLog("vep?.Subtype or args?.Request is null.");
+                    _rtspDecoder.AddLog("VideoEncoding?.Subtype or args?.Request is null.");
                     return;
                 }
-                if (vep.Subtype.StartsWith("HEVC") && !bDisposed)
+                if (VideoEncoding.Subtype.StartsWith("HEVC") && !bDisposed)
                 {
                     if (Utility.GetOrSetDefaultSettingValue<bool>("HAS_SHOWN_HEVC_WARNING_KEY", false) == true)
                     {
