@@ -217,7 +217,7 @@ namespace ClassLibraryUnoUWP.NVT
                     sDebug = sDebug + System.Environment.NewLine + "Video debug message:" + this.sDebug;
                     sDebug = sDebug + System.Environment.NewLine + "Dropped non IDR frame count:" + iDroppedNonIDRFrameCount;
                 }
-                catch (System.Exception ex)
+                catch (System.Exception)
                 {
 
                 }
@@ -233,7 +233,7 @@ namespace ClassLibraryUnoUWP.NVT
                     sDebug = sDebug + System.Environment.NewLine + "Reported samples: " + this.iReportedAudioSampleCount;
                     sDebug = sDebug + System.Environment.NewLine + "Pending rendering audio packets: " + (this.iReportedAudioSampleCount - this.iRenderedAudioSampleCount);
                 }
-                catch (System.Exception ex)
+                catch (System.Exception)
                 {
 
                 }
@@ -247,7 +247,7 @@ namespace ClassLibraryUnoUWP.NVT
             try
             {
                 mediaStreamSourceAudio = new MediaStreamSource(msd);
-                mediaStreamSourceAudio.Starting += MediaStreamSourceAudio_Starting; ;
+                mediaStreamSourceAudio.Starting += MediaStreamSourceAudio_Starting;
                 mediaStreamSourceAudio.SampleRequested += mediaStreamSourceAudio_SampleRequested;
                 mediaStreamSourceAudio.SampleRendered +=
                     MediaStreamSourceAudio_SampleRendered;
@@ -278,7 +278,6 @@ namespace ClassLibraryUnoUWP.NVT
 
         private void MediaStreamSourceAudio_SampleRendered(MediaStreamSource sender, MediaStreamSourceSampleRenderedEventArgs args)
         {
-            int remain = DateTime.Now.Millisecond % 100;
             iRenderedAudioSampleCount++;
             if (bRenderingAudioStarted == false)
             {
@@ -472,16 +471,11 @@ namespace ClassLibraryUnoUWP.NVT
                         }
 
                         long TimeDiffer = (long)sd.uTimeStampTick - _lStartTickAudio;
-                        int lDiff = (int)((TimeDiffer - _currentTimeAudio) / 10000);
                         _currentTimeAudio = TimeDiffer;
 
 
                         iLastWorkingLine = PCLUtility.GetCallerLineNumber();
-                        long lRemain = _currentTimeAudio % 100;
-
                         iAudioSampleTotalBytes += dataSizeTotal;
-
-                        iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                         iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                         TimeSpan tsTimeStamp = TimeSpan.FromMilliseconds((_currentTimeAudio / (double)TimeSpan.TicksPerMillisecond));
@@ -498,9 +492,9 @@ namespace ClassLibraryUnoUWP.NVT
             {
                 PCLUtility.AddLogEx(exidxoor);
             }
-            catch (System.OverflowException exidxoor)
+            catch (System.OverflowException exo)
             {
-                PCLUtility.AddLogEx(exidxoor);
+                PCLUtility.AddLogEx(exo);
             }
             catch (System.InvalidOperationException ex)
             {
@@ -519,7 +513,6 @@ namespace ClassLibraryUnoUWP.NVT
             unchecked //ignore overflow
             {
                 _iAudioSampleRequestCount++;
-                int remain = _iAudioSampleRequestCount % 100;
             }
             return mss;
         }
@@ -551,7 +544,6 @@ namespace ClassLibraryUnoUWP.NVT
             {
                 bHEVCFailure = false;
 
-                int remain = DateTime.Now.Millisecond % 100;
                 iRenderedVideoSampleCount++;
                 if (bRenderingVideoStarted == false)
                 {
@@ -651,14 +643,14 @@ namespace ClassLibraryUnoUWP.NVT
                             System.Environment.NewLine + _uri?.ToString());
 
                 }
-                if (!bDisposed && this != null)
+                if (!bDisposed)
                 {
                     OnAbnormalMediaStreamClose(this, new EventArgs());
                     _rtspDecoder.AddLog(_uri?.ToString() + "  OnAbnormalMediaStreamClose is called. iHMediaStreamSourceID: " + iHMediaStreamSourceID);
                     Dispose();
                 }
             }
-            catch (System.NullReferenceException ex1)
+            catch (System.NullReferenceException)
             {
                 _rtspDecoder.AddLog("Strange NullReferenceException from " + " OnAbnormalMediaStreamClose.");
                 return;
@@ -685,17 +677,17 @@ namespace ClassLibraryUnoUWP.NVT
 
             try
             {
-                string sStreaDescriptorName = string.Empty;
+                string sStreamDescriptorName = string.Empty;
                 if (args.Request.StreamDescriptor is Windows.Media.Core.VideoStreamDescriptor)
                 {
-                    args.Request.StreamDescriptor.Name = sStreaDescriptorName = "video";
+                    args.Request.StreamDescriptor.Name = sStreamDescriptorName = "video";
                     if (string.IsNullOrEmpty(args.Request.StreamDescriptor.Name))
                     {
                     }
                 }
                 else
                 {
-                    args.Request.StreamDescriptor.Name = sStreaDescriptorName = "audio";
+                    args.Request.StreamDescriptor.Name = sStreamDescriptorName = "audio";
                     if (string.IsNullOrEmpty(args.Request.StreamDescriptor.Name))
                     {
                         Utility.LogMessageJsonAsync(
@@ -703,18 +695,18 @@ namespace ClassLibraryUnoUWP.NVT
                     }
                 }
 
-                if (sStreaDescriptorName == "video")
+                if (sStreamDescriptorName == "video")
                 {
-                    uint iProgress = 0;
-                    args.Request.ReportSampleProgress(iProgress);
+                    uint uiProgress = 0;
+                    args.Request.ReportSampleProgress(uiProgress);
                     if (qVideoSamples.Count < 1)
                     {
                         while (qVideoSamples.Count < 1 && bDisposed == false)
                         {
                             Task.Delay(50).Wait();
 
-                            if (++iProgress % 10 == 0)
-                                args.Request.ReportSampleProgress(iProgress % 100);
+                            if (++uiProgress % 10 == 0)
+                                args.Request.ReportSampleProgress(uiProgress % 100);
                         }
                         if (qVideoSamples.Count > 0)
                             mss = await ReportVideoSample();
@@ -775,19 +767,17 @@ namespace ClassLibraryUnoUWP.NVT
                 tsActual = TimeSpan.FromMilliseconds((Environment.TickCount - _iVideoStartTickMS));
 
                 iLastWorkingLine = PCLUtility.GetCallerLineNumber();
-
-                iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                 SliceDataVideo sd = await RetrieveSliceDataVideoAsync();
                 if (_rtspDecoder != null && sd != null)
                 {
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
-                    ulong ulInTerval = Math.Min(300, (sd.uTimeStampTick - ulTimeStampPreVideo) / 10000);
+                    ulong ulInterval = Math.Min(300, (sd.uTimeStampTick - ulTimeStampPreVideo) / 10000);
 
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     using (await alqVideoSamples.LockAsync())
                     {
                         if (qVideoSamples.Count > 1 && (((SliceDataVideo)qVideoSamples.ElementAt(qVideoSamples.Count - 1)).uTimeStampTick - sd.uTimeStampTick) / 10000 > 1500)
-                            ulInTerval /= 2;
+                            ulInterval /= 2;
                     }
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     ulTimeStampPreVideo = sd.uTimeStampTick;
@@ -809,16 +799,11 @@ namespace ClassLibraryUnoUWP.NVT
                         this.sDebug = "_currentTimeVideo: " + this._currentTimeVideo + " sd.uTimeStampTick:" + sd.uTimeStampTick + " _lStartTickVideo" + _lStartTickVideo;
                     }
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
-                    int lTimeSketch = 300;
-                    if (_rtspDecoder?.fFrameRate != 0 && _rtspDecoder?.fFrameRate != null)
-                        lTimeSketch = Math.Min(lTimeSketch, (int)((1000 / _rtspDecoder.fFrameRate) * 0.5));
-
-                    iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     qlsVideoIntervalMS.Enqueue((int)(DateTime.Now - this.dtLastVideoSampleReport).TotalMilliseconds);
 
                     this.dtLastVideoSampleReport = DateTime.Now;
 
-                    tsPreVideo = tsPreVideo + TimeSpan.FromMilliseconds(ulInTerval);
+                    tsPreVideo = tsPreVideo + TimeSpan.FromMilliseconds(ulInterval);
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     mss = MediaStreamSample.CreateFromBuffer(sd.getData().AsBuffer(), this.tsPreVideo);
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
@@ -861,7 +846,6 @@ namespace ClassLibraryUnoUWP.NVT
             unchecked //ignore overflow
             {
                 _iVideoSampleRequestCount++;
-                int remain = _iVideoSampleRequestCount % 100;
             }
             return mss;
         }
