@@ -929,7 +929,7 @@ namespace ClassLibraryUno
                     for (int i = 0; i < listAUs.Count; i++)
                     {
                         // Each AAC access unit holds 1024 samples.
-                        qAudioSamples.Enqueue(new SliceData(listAUs[i]) { uTimeStampTick = ulTick + (ulong)(i * 1024L * 10000000 / ClockRateAudioHZ) });
+                        qAudioSamples.Enqueue(new SliceData(listAUs[i]) { uTimeStampTick = ulTick + (ulong)(i * 1024L * TimeSpan.TicksPerSecond / ClockRateAudioHZ) });
                     }
                     break;
                 case "G.711 PCMU":
@@ -975,7 +975,7 @@ namespace ClassLibraryUno
             string sSummary = "Queued audio samples: " + asd.Length + ", bytes: " + asd.Sum(sd => sd.getDataSizeTotal());
             if (asd.Length > 0)
             {
-                sSummary += ", time span (s): " + ((asd[asd.Length - 1].uTimeStampTick - asd[0].uTimeStampTick) / 10000000.0).ToString("0.##");
+                sSummary += ", time span (s): " + ((asd[asd.Length - 1].uTimeStampTick - asd[0].uTimeStampTick) / (double)TimeSpan.TicksPerSecond).ToString("0.##");
             }
             return sSummary;
         }

@@ -25,7 +25,7 @@ namespace ClassLibraryUno.NVT
         /// <summary>Records a packet and returns its time stamp in 100 ns ticks.</summary>
         public ulong Update(ushort usSeq, uint uiTimeStamp, uint uiSSRC, int iClockRate, DateTime dtArrival, ulong ulBaseTickIfFirst)
         {
-            long lArrival = (long)(dtArrival.Ticks / 10000000.0 * iClockRate);
+            long lArrival = (long)(dtArrival.Ticks / (double)TimeSpan.TicksPerSecond * iClockRate);
             if (!bStarted)
             {
                 bStarted = true;
@@ -54,7 +54,7 @@ namespace ClassLibraryUno.NVT
                 uiLastTimeStamp = uiTimeStamp;
             }
             uiReceived++;
-            return ulBaseTick + (ulong)(Math.Max(0, lExtendedTimeStamp) * 10000000 / Math.Max(1, iClockRate));
+            return ulBaseTick + (ulong)(Math.Max(0, lExtendedTimeStamp) * TimeSpan.TicksPerSecond / Math.Max(1, iClockRate));
         }
 
         /// <summary>A receiver report (PT 201) with one report block about this source.</summary>

@@ -87,7 +87,7 @@ namespace ClassLibraryUnoUWP.NVT
         {
             get
             {
-                return (int)(_currentTimeVideo / 10000);
+                return (int)(_currentTimeVideo / TimeSpan.TicksPerMillisecond);
             }
         }
 
@@ -95,7 +95,7 @@ namespace ClassLibraryUnoUWP.NVT
         {
             get
             {
-                return (int)(_currentTimeAudio / 10000);
+                return (int)(_currentTimeAudio / TimeSpan.TicksPerMillisecond);
             }
         }
 
@@ -442,7 +442,7 @@ namespace ClassLibraryUnoUWP.NVT
                     if (qAudioSamples.Count() > 10)
                     {
                         iLastWorkingLine = PCLUtility.GetCallerLineNumber();
-                        ulong ulTimeDiffer = (qAudioSamples.Last().uTimeStampTick - sd.uTimeStampTick) / 10000000;
+                        ulong ulTimeDiffer = (qAudioSamples.Last().uTimeStampTick - sd.uTimeStampTick) / TimeSpan.TicksPerSecond;
 
                         iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                         if (ulTimeDiffer > 2)
@@ -771,12 +771,12 @@ namespace ClassLibraryUnoUWP.NVT
                 if (_rtspDecoder != null && sd != null)
                 {
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
-                    ulong ulInterval = Math.Min(300, (sd.uTimeStampTick - ulTimeStampPreVideo) / 10000);
+                    ulong ulInterval = Math.Min(300, (sd.uTimeStampTick - ulTimeStampPreVideo) / TimeSpan.TicksPerMillisecond);
 
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
                     using (await alqVideoSamples.LockAsync())
                     {
-                        if (qVideoSamples.Count > 1 && (((SliceDataVideo)qVideoSamples.ElementAt(qVideoSamples.Count - 1)).uTimeStampTick - sd.uTimeStampTick) / 10000 > 1500)
+                        if (qVideoSamples.Count > 1 && (((SliceDataVideo)qVideoSamples.ElementAt(qVideoSamples.Count - 1)).uTimeStampTick - sd.uTimeStampTick) / TimeSpan.TicksPerMillisecond > 1500)
                             ulInterval /= 2;
                     }
                     iLastWorkingLine = PCLUtility.GetCallerLineNumber();
@@ -834,7 +834,7 @@ namespace ClassLibraryUnoUWP.NVT
                     "Exception in ReportVideoSample. " +
                     string.Format("(ulong)Environment.TickCount({0}) - ulVideoStartTickMS({1}): {2}  ",
                     Environment.TickCount, _iVideoStartTickMS, Environment.TickCount - _iVideoStartTickMS) +
-                    string.Format("_currentTimeVideo / 10000: {0}", _currentTimeVideo / 10000), exo);
+                    string.Format("_currentTimeVideo / 10000: {0}", _currentTimeVideo / TimeSpan.TicksPerMillisecond), exo);
                 this._iVideoStartTickMS = Environment.TickCount;
             }
             catch (System.Exception ex)

@@ -392,7 +392,7 @@ namespace ClassLibraryUnoUWP.NVT
                             var sdFirst = (SliceData)queueH26xVideoSamples.ElementAt(0);
                             if ((sdLast != null) && (sdFirst != null))
                             {
-                                var dQueueTimeSecond = (sdLast.uTimeStampTick - sdFirst.uTimeStampTick) / 10000000.0;
+                                var dQueueTimeSecond = (sdLast.uTimeStampTick - sdFirst.uTimeStampTick) / (double)TimeSpan.TicksPerSecond;
                                 if (dQueueTimeSecond > 8 && !bPause.bValue)
                                 {
                                     debugLogger.AddLog("Large video gap (s): " + dQueueTimeSecond + "  qH26xVideoSamples size: " + queueH26xVideoSamples.Count);
@@ -413,7 +413,7 @@ namespace ClassLibraryUnoUWP.NVT
                         {
                             var queueTimeLast = GetQAudioSamples().Last().uTimeStampTick;
                             var queueTimeFirst = GetQAudioSamples().First().uTimeStampTick;
-                            double fQueueTimeSecond = (queueTimeLast - queueTimeFirst) / 10000000.0;
+                            double fQueueTimeSecond = (queueTimeLast - queueTimeFirst) / (double)TimeSpan.TicksPerSecond;
 
                             if (fQueueTimeSecond > 4)
                             {
@@ -1324,7 +1324,7 @@ namespace ClassLibraryUnoUWP.NVT
                     foreach (ulong ul in VideoTimeStampQueue)
                     {
                         uint ui = (uint)ul;
-                        sTemp += Math.Round(ui / 10000000.0f, 2).ToString() + " ";
+                        sTemp += Math.Round(ui / (float)TimeSpan.TicksPerSecond, 2).ToString() + " ";
                     }
 
                     sTemp += Environment.NewLine + "Video MediaPlayer PlaybackSession state:" + MpeVideo?.MediaPlayer?.PlaybackSession?.PlaybackState;
@@ -1341,7 +1341,7 @@ namespace ClassLibraryUnoUWP.NVT
                     foreach (ulong ul in AudioTimeStampQueue)
                     {
                         uint ut = (uint)ul;
-                        sTemp += Math.Round(ut / 10000000.0f, 2).ToString() + " ";
+                        sTemp += Math.Round(ut / (float)TimeSpan.TicksPerSecond, 2).ToString() + " ";
                     }
 
                     sTemp += Environment.NewLine + "Completed video frame interval (ms) histogram:";
