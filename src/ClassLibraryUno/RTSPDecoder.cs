@@ -70,7 +70,7 @@ namespace ClassLibraryUno
         ConcurrentQueue<SliceData> qAudioSamples = new ConcurrentQueue<SliceData>();
 
         protected SliceDataVideo ParamVPSSliceDataVideo;
-        protected SliceDataVideo ParamSPSSlicedDataVideo;
+        protected SliceDataVideo ParamSPSSliceDataVideo;
         protected SliceDataVideo ParamPPSSliceDataVideo;
         protected SliceDataVideo IDRSliceDataVideo;
         public readonly Dictionary<int, int> DictNALTypeCount = new Dictionary<int, int>();
@@ -78,7 +78,7 @@ namespace ClassLibraryUno
         protected DateTime dtLastSocketActivity = DateTime.Now;
         protected uint uiRTPRTCPPacketCount;
         protected int iTCPDataCount;
-        public long SocketStreamReadingElaspeMS;
+        public long SocketStreamReadingElapsedMS;
 
         public VideoEncoding videoEncoding = VideoEncoding.eVideoUnknown;
         public int ClockRateVideoHZ = 90000;
@@ -224,7 +224,7 @@ namespace ClassLibraryUno
         /// <summary>The SPS NAL unit (with its header, without start code), or null before it is known.</summary>
         public byte[] GetSPS()
         {
-            return ParamSPSSlicedDataVideo?.getData().Skip(abStartCode.Length).ToArray();
+            return ParamSPSSliceDataVideo?.getData().Skip(abStartCode.Length).ToArray();
         }
 
         #region Socket data
@@ -238,7 +238,7 @@ namespace ClassLibraryUno
                 {
                     Stopwatch sw = Stopwatch.StartNew();
                     int iRead = await streamIn.ReadAsync(abRead, 0, abRead.Length);
-                    SocketStreamReadingElaspeMS += sw.ElapsedMilliseconds;
+                    SocketStreamReadingElapsedMS += sw.ElapsedMilliseconds;
                     aiStreamReadDurations100MS[Math.Min(aiStreamReadDurations100MS.Length - 1, sw.ElapsedMilliseconds / 100)]++;
                     if (iRead <= 0)
                     {
@@ -648,7 +648,7 @@ namespace ClassLibraryUno
             {
                 case "sprop-parameter-sets":
                     string[] asSets = sValue.Split(',');
-                    ParamSPSSlicedDataVideo = CreateParamSliceData(asSets[0], 7);
+                    ParamSPSSliceDataVideo = CreateParamSliceData(asSets[0], 7);
                     if (asSets.Length > 1)
                     {
                         ParamPPSSliceDataVideo = CreateParamSliceData(asSets[1], 8);
@@ -658,7 +658,7 @@ namespace ClassLibraryUno
                     ParamVPSSliceDataVideo = CreateParamSliceData(sValue, 32);
                     break;
                 case "sprop-sps":
-                    ParamSPSSlicedDataVideo = CreateParamSliceData(sValue, 33);
+                    ParamSPSSliceDataVideo = CreateParamSliceData(sValue, 33);
                     break;
                 case "sprop-pps":
                     ParamPPSSliceDataVideo = CreateParamSliceData(sValue, 34);
@@ -866,7 +866,7 @@ namespace ClassLibraryUno
             bool bSPS = byteType == (bH265 ? 33 : 7);
             if (bSPS)
             {
-                ParamSPSSlicedDataVideo = sdv;
+                ParamSPSSliceDataVideo = sdv;
             }
             else if (byteType == (bH265 ? 34 : 8))
             {
@@ -890,7 +890,7 @@ namespace ClassLibraryUno
             {
                 // The decoder starts at the first IDR, after the parameter sets.
                 bFirstIDRReceived = true;
-                foreach (SliceDataVideo sdvParam in new[] { ParamVPSSliceDataVideo, ParamSPSSlicedDataVideo, ParamPPSSliceDataVideo })
+                foreach (SliceDataVideo sdvParam in new[] { ParamVPSSliceDataVideo, ParamSPSSliceDataVideo, ParamPPSSliceDataVideo })
                 {
                     if (sdvParam != null && (bH265 || sdvParam != ParamVPSSliceDataVideo))
                     {
@@ -959,7 +959,7 @@ namespace ClassLibraryUno
 
         #region Diagnostics
 
-        public int[] GetCompletedFrameIntervas100MS()
+        public int[] GetCompletedFrameIntervals100MS()
         {
             return aiCompletedFrameIntervals100MS;
         }
@@ -969,7 +969,7 @@ namespace ClassLibraryUno
             return aiStreamReadDurations100MS;
         }
 
-        public string GetAudioSmapleSummary()
+        public string GetAudioSampleSummary()
         {
             SliceData[] asd = qAudioSamples.ToArray();
             string sSummary = "Queued audio samples: " + asd.Length + ", bytes: " + asd.Sum(sd => sd.getDataSizeTotal());

@@ -331,11 +331,11 @@ namespace ClassLibraryUnoUWP.NVT
                 iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                 //Due to UWP's asynchronous processes, connections will sometimes fail without any notifications, to our surprise. 
-                //We use ConnectionSockeWatchTimer to detect any such failures for restarting. The timer is cancelled when RTSPChannel is called successfully.
+                //We use ConnectionSocketWatchTimer to detect any such failures for restarting. The timer is cancelled when RTSPChannel is called successfully.
                 dtimerSocketWatch = new DispatcherTimer();
                 dtimerSocketWatch.Interval = TimeSpan.FromSeconds(6);
 
-                dtimerSocketWatch.Tick += ConnectionSockeWatchTimer_Tick;
+                dtimerSocketWatch.Tick += ConnectionSocketWatchTimer_Tick;
                 dtimerSocketWatch.Start();
 
                 iLastWorkingLine = PCLUtility.GetCallerLineNumber();
@@ -493,7 +493,7 @@ namespace ClassLibraryUnoUWP.NVT
                 iLastWorkingLine = PCLUtility.GetCallerLineNumber();
 
                 AddParamSliceData(sdFirst, ParamVPSSliceDataVideo);
-                AddParamSliceData(sdFirst, ParamSPSSlicedDataVideo);
+                AddParamSliceData(sdFirst, ParamSPSSliceDataVideo);
                 AddParamSliceData(sdFirst, ParamPPSSliceDataVideo);
 
                 iLastWorkingLine = PCLUtility.GetCallerLineNumber();
@@ -604,7 +604,7 @@ namespace ClassLibraryUnoUWP.NVT
             }
         }
 
-        void ConnectionSockeWatchTimer_Tick(object sender, object e)
+        void ConnectionSocketWatchTimer_Tick(object sender, object e)
         {
             try
             {
@@ -1315,7 +1315,7 @@ namespace ClassLibraryUnoUWP.NVT
                 }
                 else
                 {
-                    sTemp += Environment.NewLine + "uiSocketStreamReadingElaspeMS: " + SocketStreamReadingElaspeMS;
+                    sTemp += Environment.NewLine + "uiSocketStreamReadingElaspeMS: " + SocketStreamReadingElapsedMS;
 
                     sTemp += Environment.NewLine + Environment.NewLine;
                     sTemp += "Video:";
@@ -1345,9 +1345,9 @@ namespace ClassLibraryUnoUWP.NVT
                     }
 
                     sTemp += Environment.NewLine + "Completed video frame interval (ms) histogram:";
-                    for (int iHisto = 0; iHisto < GetCompletedFrameIntervas100MS().Length; iHisto++)
+                    for (int iHisto = 0; iHisto < GetCompletedFrameIntervals100MS().Length; iHisto++)
                     {
-                        sTemp += Environment.NewLine + $"{iHisto * 100} - {(iHisto + 1) * 100}: {GetCompletedFrameIntervas100MS()[iHisto]}";
+                        sTemp += Environment.NewLine + $"{iHisto * 100} - {(iHisto + 1) * 100}: {GetCompletedFrameIntervals100MS()[iHisto]}";
                     }
 
                     sTemp += Environment.NewLine + "Stream reading duration (ms) histogram:";
@@ -1357,7 +1357,7 @@ namespace ClassLibraryUnoUWP.NVT
                     }
 
                     sTemp += Environment.NewLine + "Audio MediaElement state:" + MpeAudio?.MediaPlayer?.PlaybackSession?.PlaybackState;
-                    sTemp += Environment.NewLine + "Recording audio sample queue:" + Environment.NewLine + GetAudioSmapleSummary();
+                    sTemp += Environment.NewLine + "Recording audio sample queue:" + Environment.NewLine + GetAudioSampleSummary();
                 }
             }
             catch (Exception e)
